@@ -1,0 +1,30 @@
+namespace ZentaLio;
+
+/// <summary>
+/// Record equality compares Notes and Files by reference, so releases with equal contents in
+/// separate collections are unequal.
+/// </summary>
+public sealed record Release(int Format, string Product,
+                             string Platform, string Version, long Sequence,
+                             string MinimumLauncher,
+                             System.DateTimeOffset Published,
+                             System.DateTimeOffset Expires, string EntryPoint,
+                             string[] Notes, System.Collections.Generic.List<GameFile> Files)
+{
+}
+
+public sealed record SignedRelease(string KeyId, string Payload,
+                                   string Signature)
+{
+}
+
+/// <summary>
+/// Envelope equality is by array reference, not by byte contents.
+/// </summary>
+public sealed record VerifiedRelease(Release Release, byte[] Envelope, string Id)
+{
+}
+
+public sealed record Trust(string KeyId, string PublicKeyPem)
+{
+}
