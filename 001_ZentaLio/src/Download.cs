@@ -1,3 +1,4 @@
+using System.IO.Compression;
 using System.Net;
 using System.Net.Http.Headers;
 
@@ -89,5 +90,57 @@ public sealed class Download : IDisposable
             output.Write(buffer, 0, read);
         }
         return output.ToArray();
+    }
+
+    /// <summary>
+    /// Leaves the verified chunk at its hash below cache. The Brotli download form collects in a
+    /// partial file, so a cancelled or failed download resumes from the bytes already received.
+    /// </summary>
+    public async Task Chunk(Uri feed, Chunk chunk, string cache, IProgress<long>? progress, CancellationToken token)
+    {
+        string stored = Paths.Under(cache, chunk.Hash);
+        if (File.Exists(stored) && await Wire.HashFile(stored, token) == chunk.Hash) return;
+        string partial = Paths.Under(cache, chunk.DownloadHash + ".partial");
+        long start = File.Exists(partial) ? new FileInfo(partial).Length : 0;
+        if (start < chunk.DownloadSize)
+        {
+            using var response = await Send(new Uri(feed, "chunks/" + chunk.DownloadHash), start, token);
+            // A 206 continues the partial file; a 200 sends the whole download, so it starts over.
+            if (response.StatusCode is not (HttpStatusCode.OK or HttpStatusCode.PartialContent))
+                throw new IOException($"Download failed ({(int)response.StatusCode}).");
+            await using var input = await response.Content.ReadAsStreamAsync(token);
+            await using var output = new FileStream(partial, response.StatusCode == HttpStatusCode.PartialContent ? FileMode.Append : FileMode.Create, FileAccess.Write, FileShare.None);
+            var buffer = new byte[64 * 1024];
+            int read;
+            while ((read = await input.ReadAsync(buffer, token)) > 0)
+            {
+                if (output.Length + read > chunk.DownloadSize)
+                {
+                    await output.DisposeAsync();
+                    Fail(partial, "A download was larger than the release says.");
+                }
+                output.Write(buffer, 0, read);
+                progress?.Report(read);
+            }
+        }
+        if (new FileInfo(partial).Length != chunk.DownloadSize || await Wire.HashFile(partial, token) != chunk.DownloadHash)
+            Fail(partial, "A downloaded file was damaged. Try again.");
+        using var extracted = new MemoryStream();
+        await using (var brotli = new BrotliStream(File.OpenRead(partial), CompressionMode.Decompress))
+        {
+            var buffer = new byte[64 * 1024];
+            int read;
+            while ((read = await brotli.ReadAsync(buffer, token)) > 0 && extracted.Length <= chunk.Size) extracted.Write(buffer, 0, read);
+        }
+        if (extracted.Length != chunk.Size || Wire.Hash(extracted.GetBuffer().AsSpan(0, (int)extracted.Length)) != chunk.Hash)
+            Fail(partial, "A downloaded file did not match the release. Try again.");
+        Paths.AtomicWrite(stored, extracted.ToArray());
+        File.Delete(partial);
+    }
+
+    static void Fail(string partial, string message)
+    {
+        File.Delete(partial);
+        throw new InvalidDataException(message);
     }
 }

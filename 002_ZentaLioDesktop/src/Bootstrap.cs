@@ -1,5 +1,3 @@
-using Launcher.Core;
-
 namespace ZentaLio.Desktop;
 
 /// <summary>
