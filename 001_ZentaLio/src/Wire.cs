@@ -38,7 +38,7 @@ public static class Wire
             key.ImportFromPem(trust.PublicKeyPem);
             valid = key.VerifyData(payload, Convert.FromBase64String(signed.Signature), HashAlgorithmName.SHA256);
         }
-        catch (Exception e) when (e is FormatException or ArgumentException or CryptographicException or ArgumentNullException)
+        catch (Exception e) when (e is FormatException or ArgumentException or CryptographicException)
         {
             throw new InvalidDataException("The update signature could not be read.", e);
         }

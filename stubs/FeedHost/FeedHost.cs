@@ -41,17 +41,19 @@ public static class FeedHost
         return key;
     }
 
+    static Trust TrustOf(ECDsa key) => new(Wire.Hash(key.ExportSubjectPublicKeyInfo())[..16], key.ExportSubjectPublicKeyInfoPem());
+
     public static Trust Trust(string feed)
     {
         using var key = Key(feed);
-        return new(Wire.Hash(key.ExportSubjectPublicKeyInfo())[..16], key.ExportSubjectPublicKeyInfoPem());
+        return TrustOf(key);
     }
 
     public static byte[] Sign(Release release, string feed)
     {
         using var key = Key(feed);
         byte[] payload = Wire.Encode(release);
-        return Wire.Encode(new SignedRelease(Trust(feed).KeyId, Convert.ToBase64String(payload), Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256))));
+        return Wire.Encode(new SignedRelease(TrustOf(key).KeyId, Convert.ToBase64String(payload), Convert.ToBase64String(key.SignData(payload, HashAlgorithmName.SHA256))));
     }
 
     public static async Task<Release> Publish(string game, string feed, string version, long sequence, int port, string[] notes)
