@@ -33,6 +33,13 @@ sealed class Host : IDisposable
 
     public Task<Release> Publish(string version, long sequence) => FeedHost.Publish(Game, Feed, version, sequence, port, ["Notes for " + version]);
 
+    /// <summary>Changes one small file of the game and publishes it again.</summary>
+    public Task<Release> Republish(string version, long sequence)
+    {
+        File.WriteAllText(Path.Combine(Game, "data", "version.txt"), version);
+        return Publish(version, sequence);
+    }
+
     public Installation Launcher(Func<bool>? running = null) => new(Path.Combine(Dir, "launcher"), FeedHost.Trust(Feed), Paths.Platform, running ?? (() => false));
 
     /// <summary>Check and Apply as the window runs them; returns the bytes downloaded.</summary>

@@ -44,8 +44,7 @@ public sealed class JobTests : IDisposable
         File.WriteAllText(Path.Combine(first.Root, "Velvotra", "Replays", "best.rep"), "run");
         // Without the cache, unchanged chunks can only come from the installed files.
         Directory.Delete(Path.Combine(launcher.Root, "cache"), true);
-        File.WriteAllText(Path.Combine(host.Game, "data", "version.txt"), "2");
-        var release = await host.Publish("2.0", 2);
+        var release = await host.Republish("2.0", 2);
         Assert.Equal(release.Files.Single(f => f.Path == "data/version.txt").Chunks.Single().DownloadSize, await host.Install(launcher));
         var state = launcher.State;
         Assert.Equal("2.0", state.Current!.Version);
@@ -101,8 +100,7 @@ public sealed class JobTests : IDisposable
         await host.Publish("1.0", 1);
         var launcher = host.Launcher();
         await host.Install(launcher);
-        File.WriteAllText(Path.Combine(host.Game, "data", "version.txt"), "2");
-        await host.Publish("2.0", 2);
+        await host.Republish("2.0", 2);
         await host.Install(launcher);
         await launcher.Rollback();
         Assert.Equal(("1.0", "2.0"), (launcher.State.Current!.Version, launcher.State.Previous!.Version));

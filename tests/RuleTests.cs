@@ -41,8 +41,7 @@ public sealed class RuleTests : IDisposable
         await host.Publish("1.0", 1);
         var launcher = host.Launcher();
         await host.Install(launcher);
-        File.WriteAllText(Path.Combine(host.Game, "data", "version.txt"), "other");
-        await host.Publish("1.0b", 1);
+        await host.Republish("1.0b", 1);
         await Assert.ThrowsAsync<InvalidDataException>(() => launcher.Check(host.Uri, host.Download, default));
     }
 
