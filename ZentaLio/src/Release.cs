@@ -7,24 +7,16 @@ namespace ZentaLio;
 public sealed record Release(int Format, string Product,
                              string Platform, string Version, long Sequence,
                              string MinimumLauncher,
-                             System.DateTimeOffset Published,
-                             System.DateTimeOffset Expires, string EntryPoint,
-                             string[] Notes, System.Collections.Generic.List<GameFile> Files)
-{
-}
+                             DateTimeOffset Published,
+                             DateTimeOffset Expires, string EntryPoint,
+                             string[] Notes, List<GameFile> Files);
 
 public sealed record SignedRelease(string KeyId, string Payload,
-                                   string Signature)
-{
-}
+                                   string Signature);
 
 /// <summary>
 /// Envelope equality is by array reference, not by byte contents.
 /// </summary>
-public sealed record VerifiedRelease(Release Release, byte[] Envelope, string Id)
-{
-}
+public sealed record VerifiedRelease(Release Release, byte[] Envelope, string Id);
 
-public sealed record Trust(string KeyId, string PublicKeyPem)
-{
-}
+public sealed record Trust(string KeyId, string PublicKeyPem);
