@@ -3,6 +3,7 @@ using System.IO;
 using System.Net.Http;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
@@ -49,9 +50,9 @@ public sealed class MainWindow : Window {
 		if(testConfig is not null && Arg("--data-dir") is null)
 			throw new ArgumentException("Test configuration requires an isolated --data-dir.");
 		using Stream? boot = Assembly.GetExecutingAssembly().GetManifestResourceStream("ZentaLio.bootstrap.json");
-		using MemoryStream bootRetain = new();
-		boot!.CopyTo(bootRetain);
-		Bootstrap bootstrap = Wire.Decode<Bootstrap>(testConfig is null ? bootRetain.ToArray() : File.ReadAllBytes(testConfig));
+		using MemoryStream embedded = new();
+		boot!.CopyTo(embedded);
+		Bootstrap bootstrap = Wire.Decode<Bootstrap>(testConfig is null ? embedded.ToArray() : File.ReadAllBytes(testConfig));
 		install = new(Path.Combine(data, "game"), bootstrap.Trust, Paths.Platform);
 		// Passing true when a test config is present changes how Download treats its URIs; the
 		// feed is checked with it right after.
@@ -133,7 +134,7 @@ public sealed class MainWindow : Window {
 		Opened += async (_, _) => { Refresh(); if(feed is not null) await Run(Check); };
 		Refresh();
 	}
-	private async System.Threading.Tasks.Task Check(System.Threading.CancellationToken token) {
+	private async Task Check(CancellationToken token) {
 		if(feed is null) throw new IOException("The public download host has not been configured yet. You can use an existing game installation.");
 		status.Text = "Checking for updates…";
 		available = await install.Check(feed, download, token);
@@ -143,7 +144,7 @@ public sealed class MainWindow : Window {
 		// strings are not compared.
 		status.Text = install.State.Current?.ManifestId == available.Id ? "You're up to date." : "A verified release is ready to install.";
 	}
-	private async System.Threading.Tasks.Task Apply(System.Threading.CancellationToken token) {
+	private async Task Apply(CancellationToken token) {
 		if(available is null || feed is null) throw new IOException("Check for an update first.");
 		Progress<UpdateProgress> reporter = new((p) => {
 			status.Text = p.Message;
@@ -154,7 +155,7 @@ public sealed class MainWindow : Window {
 		});
 		// Apply runs on a worker thread so the window stays responsive. Progress<T> was created on
 		// the UI thread, so the reporter still updates the controls there.
-		await System.Threading.Tasks.Task.Run(() => install.Apply(available, feed, download, reporter, token), token);
+		await Task.Run(() => install.Apply(available, feed, download, reporter, token), token);
 		status.Text = "Update complete. Ready to play.";
 	}
 	/// <summary>
@@ -162,7 +163,7 @@ public sealed class MainWindow : Window {
 	/// block clears work and refreshes the buttons, then closes the window if a close was deferred
 	/// while this ran.
 	/// </summary>
-	private async System.Threading.Tasks.Task Run(Func<System.Threading.CancellationToken, System.Threading.Tasks.Task> action) {
+	private async Task Run(Func<CancellationToken, Task> action) {
 		if(work is not null) return;
 		work = new(); Refresh();
 		try { await action(work.Token); }
